@@ -395,7 +395,9 @@ namespace GradingDesign.Services
                             // treated as part of the wrap.
                             try { baseD = pl.GetDistAtPoint(pl.GetClosestPointTo(new Point3d(rib.BasePt.X, rib.BasePt.Y, 0), false)); } catch { }
 
-                            if (baseD <= parameters.EndDistance + 0.1)
+                            // A rib on the seam itself (distance 0) cast after the main span is the one
+                            // at the total length, and ends the main span.
+                            if (baseD <= parameters.EndDistance + 0.1 && !(baseD < 0.001 && mainRibs.Count > 0))
                                 wrapRibs.Add(rib);
                             else
                                 mainRibs.Add(rib);

@@ -1,0 +1,9 @@
+using GradingDesign.Models;
+
+namespace GradingDesign.Services.Interfaces
+{
+    public interface IGradingCalculatorService
+    {
+        GradingResult CalculateGrading(GradingParameters parameters);
+    }
+}
