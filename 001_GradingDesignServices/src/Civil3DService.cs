@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -32,10 +31,10 @@ namespace GradingDesign.Services
                         Point3d a = tri.Vertex1.Location;
                         Point3d b = tri.Vertex2.Location;
                         Point3d c = tri.Vertex3.Location;
-                        if (Math.Max(a.X, Math.Max(b.X, c.X)) < minX || Math.Min(a.X, Math.Min(b.X, c.X)) > maxX ||
-                            Math.Max(a.Y, Math.Max(b.Y, c.Y)) < minY || Math.Min(a.Y, Math.Min(b.Y, c.Y)) > maxY) continue;
+                        TriangleFast t = new TriangleFast(a.X - minX, a.Y - minY, a.Z, b.X - minX, b.Y - minY, b.Z, c.X - minX, c.Y - minY, c.Z);
 
-                        triangles.Add(new TriangleFast(a.X - minX, a.Y - minY, a.Z, b.X - minX, b.Y - minY, b.Z, c.X - minX, c.Y - minY, c.Z));
+                        // The window, relative to its own min corner, is 0..maxX - minX by 0..maxY - minY
+                        if (t.MaxX >= 0 && t.MinX <= maxX - minX && t.MaxY >= 0 && t.MinY <= maxY - minY) triangles.Add(t);
                     }
                 }
                 tr.Commit();
