@@ -76,6 +76,7 @@ namespace GradingDesign.Services
 
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
+                Polyline pl = null;
                 try
                 {
                     Entity baseEnt = tr.GetObject(parameters.BasePolylineId, OpenMode.ForRead) as Entity;
@@ -83,13 +84,14 @@ namespace GradingDesign.Services
 
                     // The 2D polyline is used only for plan geometry (distances, tangents,
                     // extents). Elevations are read separately through ZSensor.
-                    Polyline pl = new Polyline();
+                    pl = new Polyline();
                     List<Point3d> source3dPoints = new List<Point3d>();
                     double minZ = double.MaxValue;
                     double maxZ = double.MinValue;
 
                     if (baseEnt is Polyline oldPl)
                     {
+                        pl.Dispose();
                         pl   = oldPl.Clone() as Polyline;
                         // The clone is flattened to elevation 0 so that plan measurements and
                         // closest-point queries ignore Z. The original elevation becomes the pad's
@@ -670,6 +672,11 @@ namespace GradingDesign.Services
                 {
                     ed.WriteMessage($"\n[ERRO FATAL NO MOTOR PRINCIPAL]: {ex.Message}\nStack: {ex.StackTrace}");
                     tr.Abort();
+                }
+                finally
+                {
+                    // The plan polyline (new or cloned) is never added to the drawing.
+                    pl?.Dispose();
                 }
             }
 
