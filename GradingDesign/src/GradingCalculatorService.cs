@@ -969,12 +969,12 @@ namespace GradingDesign.Services
             double startZ = startPt.Z;
             double prevD = 0.0;
             double dDist = 0.0;
-            // prevDiff holds the previous design Z and dzNext the previous ground Z. They start at
-            // the base Z and at the ground 0.1 out, at distance 0.
-            double prevDiff = startZ;
+            // The previous design Z and ground Z start at the base Z and at the ground 0.1 out, at
+            // distance 0.
+            double prevProjZ = startZ;
             
-            double dzNext = cache.GetElevationAt(startPt.X + outwardDir.X * 0.1, startPt.Y + outwardDir.Y * 0.1);
-            if (double.IsNaN(dzNext)) return Point3d.Origin;
+            double prevGroundZ = cache.GetElevationAt(startPt.X + outwardDir.X * 0.1, startPt.Y + outwardDir.Y * 0.1);
+            if (double.IsNaN(prevGroundZ)) return Point3d.Origin;
 
             while (dDist <= MAX_SEARCH_DISTANCE)
             {
@@ -993,13 +993,13 @@ namespace GradingDesign.Services
                 {
                     // Interpolação Precisa (para o pedaço do talude baseado na sub-diferença)
                     double distDiff = dDist - prevD;
-                    double diffA = projZ - prevDiff;
-                    double diffB = groundZ - dzNext;
+                    double diffA = projZ - prevProjZ;
+                    double diffB = groundZ - prevGroundZ;
 
                     // The crossing is found by linear interpolation between the last two samples.
                     // Design 10→10.25 and ground 10.5→10.0 give interp = 0.5 / (0.25 + 0.5) ≈
                     // 0.667, so the catch lies 0.333 past the previous sample.
-                    double interp = (dzNext - prevDiff) / (diffA - diffB);
+                    double interp = (prevGroundZ - prevProjZ) / (diffA - diffB);
                     double finalD = prevD + distDiff * interp;
                     
                     // The catch Z is the design Z at the interpolated distance, so the profile
@@ -1009,8 +1009,8 @@ namespace GradingDesign.Services
                 }
 
                 prevD = dDist;
-                prevDiff = projZ;
-                dzNext = groundZ;
+                prevProjZ = projZ;
+                prevGroundZ = groundZ;
             }
             return Point3d.Origin;
         }
