@@ -308,7 +308,7 @@ namespace GradingDesign.Services
                     double totalLength = pl.Length;
                     bool isClockwise = IsClockwise(pl);
 
-                    // CORREÇÃO 1: Garante que os limites inicial e final estão na ordem correta para o loop de tesseluação.
+                    // Garante que os limites inicial e final estão na ordem correta para o loop de tesseluação.
                     if (parameters.GradeRegionOnly && !pl.Closed)
                     {
                         if (parameters.StartDistance > parameters.EndDistance)
@@ -339,7 +339,7 @@ namespace GradingDesign.Services
                     // treated as a corner.
                     if (pl.Closed) criticalDistances.Add(totalLength);
                     
-                    // CORREÇÃO 4: Garante que a exata Região Inicial e a Região Final estejam na lista 
+                    // Garante que a exata Região Inicial e a Região Final estejam na lista 
                     // para que o Motor gere NotchPts não nulos nestes extremos e desenhe as Cristas.
                     if (parameters.GradeRegionOnly)
                     {
