@@ -435,11 +435,11 @@ namespace GradingDesign.Services
                         
                         allProfiles.Add(profilePoints);
 
-                        Point3dCollection fl = new Point3dCollection();
-                        foreach (var p in profilePoints) fl.Add(p);
+                        Point3dCollection profileLine = new Point3dCollection();
+                        foreach (var p in profilePoints) profileLine.Add(p);
                         
-                        if (g.IsCut) result.CutLines.Add(fl);
-                        else result.FillLines.Add(fl);
+                        if (g.IsCut) result.CutLines.Add(profileLine);
+                        else result.FillLines.Add(profileLine);
 
                         daylightLine.Add(g.CatchPt);
 
@@ -763,7 +763,7 @@ namespace GradingDesign.Services
         }
 
         /// <summary>
-        /// Calcula a área projetada em planta da polilinha final de terraplenagem (DaylineLine).
+        /// Calcula a área projetada em planta da polilinha final de terraplenagem (DaylightLine).
         /// </summary>
         private double CalculatePolygonArea2D(Point3dCollection pts)
         {
@@ -1081,9 +1081,7 @@ namespace GradingDesign.Services
                     // Area comes from the offset coordinates; a translation does not change it.
                     double triArea = Math.Abs((tri.AX * (tri.BY - tri.CY) + tri.BX * (tri.CY - tri.AY) + tri.CX * (tri.AY - tri.BY)) / 2.0);
                     double baseTriZ = (tri.AZ + tri.BZ + tri.CZ) / 3.0;
-                    Point3d origin = new Point3d(cx + cache.OffsetX, cy + cache.OffsetY, 0);
-                    
-                    double projectedZ = zSensor(origin);
+                    double projectedZ = zSensor(new Point3d(cx + cache.OffsetX, cy + cache.OffsetY, 0));
                     double diff = projectedZ - baseTriZ;
 
                     if (diff > 0) padFill += diff * triArea;
